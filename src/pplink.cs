@@ -45,6 +45,8 @@ public class pplink : MonoBehaviour
     public GameObject setupcanvas;
     public InputField PPIPIDUI;
 
+    public string serverip = "192.168.0.10";
+
     private string PPIPID = "XX";
 
     AndroidJavaClass _turnonoffscreen = null;
@@ -115,7 +117,7 @@ public class pplink : MonoBehaviour
                 clientSocket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
                 clientSocket.ReceiveBufferSize = 1048576;
 
-                IPAddress ipAddress = IPAddress.Parse("192.168.0.10");
+                IPAddress ipAddress = IPAddress.Parse(serverip);
                 clientSocket.Connect(ipAddress, 5555);
 
                 Debug.Log("connected");
