@@ -128,7 +128,6 @@ namespace UnityEngine
 
     public class Sprite : Object
     {
-        public Texture2D texture;
         public Rect rect;
 
         // No sprite is made from an empty rect, as from a texture that failed to load.
@@ -136,7 +135,6 @@ namespace UnityEngine
         {
             if (rect.width <= 0 || rect.height <= 0) return null;
             Sprite sprite = new Sprite();
-            sprite.texture = texture;
             sprite.rect = rect;
             return sprite;
         }
