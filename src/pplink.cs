@@ -22,6 +22,7 @@ public class pplink : MonoBehaviour
 
     private uint waitingcimg = 0;
     private uint waitingcimgnum = 0;
+    private int cimgavailable = 0;
     private const uint nimg = 16; //A-P
     private Sprite[] sprites = new Sprite[nimg];
 
@@ -130,6 +131,7 @@ public class pplink : MonoBehaviour
             catch (Exception e)
             {
                 Debug.LogError(string.Format("Unexpected exception : {0}", e.ToString()));
+                if (clientSocket != null) clientSocket.Close();
                 connected = false;
             }
         }
@@ -155,10 +157,10 @@ public class pplink : MonoBehaviour
                 Debug.Log("bytesAvailable2=" + bytesAvailable2.ToString() + " ,waitingcvid=" + waitingcvid.ToString() + " ,loadpos=" + loadpos.ToString());
 
                 debugtxt.text = loadpos.ToString() + "/" + waitingcvid.ToString();
-                if (bytesAvailable2 >= 0)
+                if (bytesAvailable2 > 0)
                 {
                     Byte[] bufferimg = new byte[bytesAvailable2];
-                    clientSocket.Receive(bufferimg);
+                    clientSocket.Receive(bufferimg, (int)Math.Min(bytesAvailable2, waitingcvid - loadpos), SocketFlags.None);
 
                     UInt32 realread = bytesAvailable2;
                     if (bytesAvailable2 > (waitingcvid - loadpos)) realread = waitingcvid - loadpos;
@@ -201,7 +203,13 @@ public class pplink : MonoBehaviour
                     }
                 }
 
-                alivetimer = Environment.TickCount + 4000;
+                if (bytesAvailable2 > 0) alivetimer = Environment.TickCount + 4000;
+                if (Environment.TickCount > alivetimer)
+                {
+                    clientSocket.Close(); //upload stalled
+                    connected = false;
+                    waitingcvid = 0;
+                }
                 return;
             }
 
@@ -235,15 +243,15 @@ public class pplink : MonoBehaviour
                 }
                 if ((uint)bytesAvailable2 >= waitingcimg)
                 {
-                    Byte[] bufferimg = new byte[bytesAvailable2];
+                    Byte[] bufferimg = new byte[waitingcimg];
                     clientSocket.Receive(bufferimg);
 
                     waitingcimg = 0;
 
                     Texture2D tmpT2D = new Texture2D(1, 1);
-                    ImageConversion.LoadImage(tmpT2D, bufferimg);
+                    bool loaded = ImageConversion.LoadImage(tmpT2D, bufferimg);
                     var _sprite = Sprite.Create(tmpT2D, new Rect(0, 0, tmpT2D.width, tmpT2D.height), new Vector2(tmpT2D.width / 2, tmpT2D.height / 2));
-                    if (_sprite != null)
+                    if (loaded && _sprite != null)
                     {
                         try
                         {
@@ -259,7 +267,14 @@ public class pplink : MonoBehaviour
                     }
                 }
 
-                alivetimer = Environment.TickCount + 4000;
+                if (bytesAvailable2 > cimgavailable) alivetimer = Environment.TickCount + 4000;
+                cimgavailable = bytesAvailable2;
+                if (Environment.TickCount > alivetimer)
+                {
+                    clientSocket.Close(); //upload stalled
+                    connected = false;
+                    waitingcimg = 0;
+                }
                 return;
             }
 
@@ -402,6 +417,7 @@ public class pplink : MonoBehaviour
                     }
 
                     waitingcimg = cminlength;
+                    cimgavailable = 0;
                     return;
 
                 }

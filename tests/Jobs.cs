@@ -189,18 +189,24 @@ public class Jobs : IDisposable
     }
 
     [Fact]
-    public void UcimSavesTheImageAndKeepsItForDcim()
+    public void UcimSavesTheImageAndKeepsItForDcimAndDropsAStalledUpload()
     {
         Connect();
-        Assert.Equal("", Command("UCIM=A" + png.Length.ToString("D10"), png));
+        Assert.Equal("", Command("UCIM=A" + png.Length.ToString("D10"), [.. png, .. Encoding.ASCII.GetBytes("DCIMA".PadRight(20))]));
         Assert.Equal("OK:UCIM", Frame());
         Assert.Equal(png, File.ReadAllBytes(dir + "/0.bin"));
-        Assert.Equal("OK:DCIM", Command("DCIMA"));
+        Assert.Equal("OK:DCIM", Frame());
         Assert.Equal(2, p.img2.sprite.rect.height);
+        Assert.Equal("", Command("UCIM=B" + png.Length.ToString("D10"), png[..10]));
+        Frame();
+        Thread.Sleep(4500);
+        Program.Send(p, "Update");
+        Assert.Equal("OK:smallpp [XX] V1.0", Accept());
+        Assert.Equal("OK:PLAY", Command("PLAY"));
     }
 
     [Fact]
-    public void UcviWritesTheVideoShowingProgress()
+    public void UcviWritesTheVideoShowingProgressAndDropsAStalledUpload()
     {
         byte[] video = new byte[3000];
         new Random(1).NextBytes(video);
@@ -209,10 +215,17 @@ public class Jobs : IDisposable
         Frame();
         Assert.Equal("0/3000", p.debugtxt.text);
         Assert.False(File.Exists(dir + "/1.mp4"));
-        controller.Send(video[1000..]);
+        controller.Send([.. video[1000..], .. Encoding.ASCII.GetBytes("PLAY".PadRight(20))]);
         Frame();
         Assert.Equal("1000/3000", p.debugtxt.text);
         Assert.Equal(video, File.ReadAllBytes(dir + "/1.mp4"));
+        Assert.Equal("OK:PLAY", Frame());
+        Assert.Equal("", Command("UCVI=C0000003000", video[..1000]));
+        Frame();
+        Thread.Sleep(4500);
+        Program.Send(p, "Update");
+        Assert.Equal("OK:smallpp [XX] V1.0", Accept());
+        Assert.Equal("OK:PLAY", Command("PLAY"));
     }
 
     [Fact]
