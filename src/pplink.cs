@@ -159,8 +159,8 @@ public class pplink : MonoBehaviour
                 debugtxt.text = loadpos.ToString() + "/" + waitingcvid.ToString();
                 if (bytesAvailable2 > 0)
                 {
-                    Byte[] bufferimg = new byte[bytesAvailable2];
-                    clientSocket.Receive(bufferimg, (int)Math.Min(bytesAvailable2, waitingcvid - loadpos), SocketFlags.None);
+                    Byte[] buffervid = new byte[bytesAvailable2];
+                    clientSocket.Receive(buffervid, (int)Math.Min(bytesAvailable2, waitingcvid - loadpos), SocketFlags.None);
 
                     UInt32 realread = bytesAvailable2;
                     if (bytesAvailable2 > (waitingcvid - loadpos)) realread = waitingcvid - loadpos;
@@ -169,7 +169,7 @@ public class pplink : MonoBehaviour
                     {
                         try
                         {
-                            loadfile.Write(bufferimg, 0, (int)realread);
+                            loadfile.Write(buffervid, 0, (int)realread);
                         }
                         catch (Exception)
                         {
@@ -409,14 +409,14 @@ public class pplink : MonoBehaviour
 
                     waitingcimgnum =(uint) CI;
 
-                    UInt32 cminlength = UInt32.Parse(cmd.Substring(6, 10));
-                    if (cminlength == 0)
+                    UInt32 cimglength = UInt32.Parse(cmd.Substring(6, 10));
+                    if (cimglength == 0)
                     {
                         clientSocket.Send(Encoding.ASCII.GetBytes("ERR:UCIM:NULL LENGTH"));
                         return;
                     }
 
-                    waitingcimg = cminlength;
+                    waitingcimg = cimglength;
                     cimgavailable = 0;
                     return;
 
@@ -435,8 +435,8 @@ public class pplink : MonoBehaviour
 
                     waitingcvidnum = (uint)CI;
 
-                    UInt32 cminlength = UInt32.Parse(cmd.Substring(6, 10));
-                    if (cminlength == 0)
+                    UInt32 cvidlength = UInt32.Parse(cmd.Substring(6, 10));
+                    if (cvidlength == 0)
                     {
                         clientSocket.Send(Encoding.ASCII.GetBytes("ERR:UCVI:NULL LENGTH"));
                         return;
@@ -456,7 +456,7 @@ public class pplink : MonoBehaviour
                         loadfile = null;
                     }
                     loadpos = 0;
-                    waitingcvid = cminlength;
+                    waitingcvid = cvidlength;
                     return;
 
                 }
