@@ -84,8 +84,7 @@ public class pplink : MonoBehaviour
                 byte[] bufferimg = System.IO.File.ReadAllBytes(Application.persistentDataPath + "/" + j.ToString() + ".bin");
                 Texture2D tmpT2D = new Texture2D(1, 1);
                 ImageConversion.LoadImage(tmpT2D, bufferimg);
-                var _sprite = Sprite.Create(tmpT2D, new Rect(0, 0, tmpT2D.width, tmpT2D.height), new Vector2(tmpT2D.width / 2, tmpT2D.height / 2));
-                sprites[j] = _sprite;
+                sprites[j] = Sprite.Create(tmpT2D, new Rect(0, 0, tmpT2D.width, tmpT2D.height), new Vector2(tmpT2D.width / 2, tmpT2D.height / 2));
             }
             catch (Exception) { }
         }
@@ -182,24 +181,22 @@ public class pplink : MonoBehaviour
 
                     if (loadpos >= waitingcvid)
                     {
+                        if (loadfile != null)
                         {
-                            if (loadfile != null)
+                            try
                             {
-                                try
-                                {
-                                    loadfile.Dispose();
-                                    loadfile = null;
-                                    String targetPath = Application.persistentDataPath + "/" + waitingcvidnum.ToString() + ".mp4";
-                                    if (System.IO.File.Exists(targetPath)) System.IO.File.Delete(targetPath);
-                                    System.IO.File.Move(targetPath + ".part", targetPath);
-                                }
-                                catch (Exception) {}
+                                loadfile.Dispose();
+                                loadfile = null;
+                                String targetPath = Application.persistentDataPath + "/" + waitingcvidnum.ToString() + ".mp4";
+                                if (System.IO.File.Exists(targetPath)) System.IO.File.Delete(targetPath);
+                                System.IO.File.Move(targetPath + ".part", targetPath);
                             }
-                            loadfile = null;
-
-                            waitingcvid = 0;
-
+                            catch (Exception) {}
                         }
+                        loadfile = null;
+
+                        waitingcvid = 0;
+
                     }
                 }
 
@@ -241,7 +238,7 @@ public class pplink : MonoBehaviour
                     connected = false;
                     return;
                 }
-                if ((uint)bytesAvailable2 >= waitingcimg)
+                if (bytesAvailable2 >= waitingcimg)
                 {
                     Byte[] bufferimg = new byte[waitingcimg];
                     clientSocket.Receive(bufferimg);
@@ -299,7 +296,7 @@ public class pplink : MonoBehaviour
                 return;
             }
             
-            if ((uint)bytesAvailable4 >= 20)
+            if (bytesAvailable4 >= 20)
             {
                 Byte[] bufferin = new byte[20];
                 clientSocket.Receive(bufferin);
@@ -342,8 +339,7 @@ public class pplink : MonoBehaviour
                 }
                 if (cmd.Length > 3 && cmd.Substring(0, 3) == "IMG")
                 {
-                    float newrotationspeed = float.Parse(cmd.Substring(3));
-                    pleaseimg = newrotationspeed;
+                    pleaseimg = float.Parse(cmd.Substring(3));
                     VP.enabled = false;
                     img2.gameObject.SetActive(true);
                     clientSocket.Send(Encoding.ASCII.GetBytes("OK:IMG"));
@@ -385,9 +381,7 @@ public class pplink : MonoBehaviour
                     VP.enabled = false;
                     VP.clip = null;
 
-                    String sourcePath = Application.persistentDataPath + "/" + CI.ToString() + ".mp4";
-
-                    VP.url = sourcePath;
+                    VP.url = Application.persistentDataPath + "/" + CI.ToString() + ".mp4";
 
                     VP.enabled = true;
                     VP.gameObject.SetActive(true);
