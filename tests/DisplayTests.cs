@@ -1,4 +1,4 @@
-// One test a job of shared/JOBS.md, through the example's scene, with the test standing as the controller on 127.0.0.1:5555.
+// Tests of the two scripts through the example's scene, with the test standing as the controller on 127.0.0.1:5555.
 // The tests share that port and Unity's statics: they are in one class, so xunit runs them one after another.
 using System;
 using System.IO;
@@ -10,7 +10,7 @@ using System.Threading;
 using UnityEngine;
 using Xunit;
 
-public class Jobs : IDisposable
+public class DisplayTests : IDisposable
 {
     private static readonly byte[] png = Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAQAAAACCAIAAADwyuo0AAAAEElEQVR4nGP4z8AARwzIHABvqgf5gNwAKAAAAABJRU5ErkJggg==");
     private readonly string dir = Directory.CreateTempSubdirectory().FullName;
@@ -18,7 +18,7 @@ public class Jobs : IDisposable
     private readonly pplink p;
     private Socket controller;
 
-    public Jobs()
+    public DisplayTests()
     {
         Application.persistentDataPath = dir;
         p = Program.BuildScene();
